@@ -8,7 +8,7 @@ namespace Pelbenor.Mailing
         /// <summary>
         /// An Unspecified provider resolves first to fallbackProvider, then to
         /// DefaultValues.Provider. The value may therefore be ElasticEmail, SMTP or Outlook.
-        /// MailGun throws, and any value outside the enum returns null.
+        /// MailGun gives Providers.MailGun, whose SendEmail throws; any value outside the enum returns null.
         /// </summary>
         internal static IEmailProvider GetProviderInstance(this EmailProvider provider, EmailProvider fallbackProvider = EmailProvider.Unspecified)
         {
@@ -23,7 +23,7 @@ namespace Pelbenor.Mailing
                 case EmailProvider.SMTP:
                     return new SMTPMail();
                 case EmailProvider.MailGun:
-                    throw new NotSupportedException("MailGun provider is not supported");
+                    return new MailGun();
                 case EmailProvider.Outlook:
                     return new Pelbenor.Mailing.PelbenorOutlook();
                 default:

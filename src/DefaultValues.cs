@@ -1,8 +1,11 @@
+using System;
+
 namespace Pelbenor.Mailing
 {
     /// <summary>
-    /// Central defaults read by MailService, SMTPMail and ElasticEmail; every value is fixed at
-    /// compile time and has no setter.
+    /// Central defaults read by MailService, SMTPMail and ElasticEmail; none has a setter. SMTPServer
+    /// and ElasticAPIAddress read MAILING_SMTP_SERVER and MAILING_ELASTIC_API on each call, when set;
+    /// every other value is fixed at compile time.
     /// </summary>
     internal static class DefaultValues
     {
@@ -13,7 +16,8 @@ namespace Pelbenor.Mailing
                 return _port;
             }
         }
-        public static string SMTPServer { get { return _smtpServer; } }
+        public static string SMTPServer { get { return Environment.GetEnvironmentVariable("MAILING_SMTP_SERVER") ?? _smtpServer; } }
+        public static string ElasticAPIAddress { get { return Environment.GetEnvironmentVariable("MAILING_ELASTIC_API") ?? _elasticAPIAddress; } }
         public static string ElasticMailUsrName { get { return _elasticUsrName; } }
         public static string ElasticAPIKey { get { return _elasticAPIKey; } }
         public static string From { get { return _defaultFrom; } }
@@ -37,6 +41,7 @@ namespace Pelbenor.Mailing
         static string _defaultFrom = "Example Software";
         static string _defaultFromAdress = "mailer@sender.example";
         static string _smtpServer = "smtp.elasticemail.com";
+        static string _elasticAPIAddress = "https://api.elasticemail.com";
         static string _elasticUsrName = "account@company.example";
         static string _elasticAPIKey = "YOUR_ELASTIC_API_KEY";
         static string _mailGunAPIKey = "YOUR_MAILGUN_API_KEY";

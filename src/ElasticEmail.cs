@@ -88,7 +88,7 @@ namespace Pelbenor.Mailing
                 // The send counts as successful once the POST returns. The status lookup that
                 // follows treats the POST response as an id, and if that lookup throws, the method
                 // reports failure even though the send was already accepted.
-                byte[] b0 = webclient.UploadValues("https://api.elasticemail.com/mailer/send", jsonsource);
+                byte[] b0 = webclient.UploadValues(DefaultValues.ElasticAPIAddress + "/mailer/send", jsonsource);
                 _lastResponse = p_GetResponse(System.Text.Encoding.UTF8.GetString(b0));
                 return true;
             }
@@ -117,7 +117,7 @@ namespace Pelbenor.Mailing
         /// </summary>
         private string p_UploadAttachment(Stream stream, string name)
         {
-            string address = "https://api.elasticemail.com/attachments/upload?username=" + _usrName + "&api_key=" + _apiKey + "&file=" + name;
+            string address = DefaultValues.ElasticAPIAddress + "/attachments/upload?username=" + _usrName + "&api_key=" + _apiKey + "&file=" + name;
 
             System.Net.WebRequest request = WebRequest.Create(address);
 
@@ -150,7 +150,7 @@ namespace Pelbenor.Mailing
             using (System.IO.FileStream attachmentToUpload = System.IO.File.OpenRead(filepath))
             {
 
-                string address = "https://api.elasticemail.com/attachments/upload?username=" + _usrName + "&api_key=" + _apiKey + "&file=" + System.IO.Path.GetFileName(filepath);
+                string address = DefaultValues.ElasticAPIAddress + "/attachments/upload?username=" + _usrName + "&api_key=" + _apiKey + "&file=" + System.IO.Path.GetFileName(filepath);
 
                 System.Net.WebRequest request = System.Net.WebRequest.Create(address);
 
@@ -182,7 +182,7 @@ namespace Pelbenor.Mailing
         private string p_GetResponse(string guid, string param = "showdetails=true")
         {
 
-            string address = string.Format("https://api.elasticemail.com/mailer/status/{0}?{1}", guid, param);
+            string address = string.Format("{0}/mailer/status/{1}?{2}", DefaultValues.ElasticAPIAddress, guid, param);
 
             System.Net.WebRequest request = System.Net.WebRequest.Create(address);
 

@@ -90,6 +90,14 @@ namespace Pelbenor.Mailing.Tests
 
             string output = CaptureConsole(() => Assert.True(service.SendMail("from@sender.example", "to@one.example", "By name", "Body")));
             Assert.Contains("Subject: By name", output);
+
+            // Nothing listens for the relay at 127.0.0.2, so the mail goes to the fallback chosen by name.
+            Environment.SetEnvironmentVariable("MAILING_SMTP_SERVER", "127.0.0.2");
+            MailService fallback = new MailService(EmailProvider.SMTP);
+            Assert.True(fallback.SetFallBackProviderByString("outlook"));
+            output = CaptureConsole(() => Assert.True(fallback.SendMail("from@sender.example", "to@one.example", "By fallback name", "Body")));
+            Environment.SetEnvironmentVariable("MAILING_SMTP_SERVER", null);
+            Assert.Contains("Subject: By fallback name", output);
         }
 
         [Fact]

@@ -118,7 +118,7 @@ namespace Pelbenor.Mailing
             try
             {
 
-                MailMessage mail = new MailMessage();
+                using MailMessage mail = new MailMessage();
 
                 // sender must parse as an address; a null or malformed value throws, and the catch
                 // turns that into a false return.
@@ -202,7 +202,7 @@ namespace Pelbenor.Mailing
             try
             {
 
-                MailMessage mail = new MailMessage();
+                using MailMessage mail = new MailMessage();
 
                 mail.From = new MailAddress(sender);
                 sb.AppendLine("Adding recievers");

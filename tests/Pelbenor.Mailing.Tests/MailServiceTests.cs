@@ -54,6 +54,8 @@ namespace Pelbenor.Mailing.Tests
             string tmpPath = Path.Combine(Path.GetTempPath(), "UnimailAttachments");
             Assert.False(File.Exists(Path.Combine(tmpPath, "outlook-first.txt")));
             Assert.False(File.Exists(Path.Combine(tmpPath, "outlook-second.bin")));
+            // The attachment's file is closed again once the send is done.
+            File.Open(first, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]

@@ -3,9 +3,9 @@ using System;
 namespace Pelbenor.Mailing
 {
     /// <summary>
-    /// Central defaults read by MailService, SMTPMail and ElasticEmail; none has a setter. SMTPServer
-    /// and ElasticAPIAddress read MAILING_SMTP_SERVER and MAILING_ELASTIC_API on each call, when set;
-    /// every other value is fixed at compile time.
+    /// Central defaults read by MailService, SMTPMail and ElasticEmail; none has a setter. SMTPServer,
+    /// ElasticAPIAddress and SMTPEnableSsl read MAILING_SMTP_SERVER, MAILING_ELASTIC_API and
+    /// MAILING_SMTP_SSL on each call, when set; every other value is fixed at compile time.
     /// </summary>
     internal static class DefaultValues
     {
@@ -17,6 +17,7 @@ namespace Pelbenor.Mailing
             }
         }
         public static string SMTPServer { get { return Environment.GetEnvironmentVariable("MAILING_SMTP_SERVER") ?? _smtpServer; } }
+        public static bool SMTPEnableSsl { get { return Environment.GetEnvironmentVariable("MAILING_SMTP_SSL") != "false"; } }
         public static string ElasticAPIAddress { get { return Environment.GetEnvironmentVariable("MAILING_ELASTIC_API") ?? _elasticAPIAddress; } }
         public static string ElasticMailUsrName { get { return _elasticUsrName; } }
         public static string ElasticAPIKey { get { return _elasticAPIKey; } }

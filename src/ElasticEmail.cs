@@ -42,9 +42,10 @@ namespace Pelbenor.Mailing
                 jsonsource.Add("username", DefaultValues.ElasticMailUsrName);
                 jsonsource.Add("api_key", DefaultValues.ElasticAPIKey);
 
-                // Recipients are sent ';'-joined. CC and BCC are never added to the request, so
-                // those addresses are not sent on this route.
+                // Recipients are sent ';'-joined; CC and BCC only when the mail has them.
                 jsonsource.Add("to", String.Join(";", mail.To.Select(a => a.Address).ToArray()));
+                p_SafeAdd("cc", String.Join(";", mail.CC.Select(a => a.Address).ToArray()), jsonsource);
+                p_SafeAdd("bcc", String.Join(";", mail.Bcc.Select(a => a.Address).ToArray()), jsonsource);
                 jsonsource.Add("subject", mail.Subject);
 
                 jsonsource.Add("from_name", mail.From.DisplayName);
@@ -86,10 +87,18 @@ namespace Pelbenor.Mailing
 
 
                 // The send counts as successful once the POST returns. The status lookup that
-                // follows treats the POST response as an id, and if that lookup throws, the method
-                // reports failure even though the send was already accepted.
+                // follows treats the POST response as an id; if that lookup throws, the failure is
+                // logged and the send still reports success, so no fallback sends it again.
                 byte[] b0 = webclient.UploadValues(DefaultValues.ElasticAPIAddress + "/mailer/send", jsonsource);
-                _lastResponse = p_GetResponse(System.Text.Encoding.UTF8.GetString(b0));
+                try
+                {
+                    _lastResponse = p_GetResponse(System.Text.Encoding.UTF8.GetString(b0));
+                }
+                catch (Exception ex)
+                {
+                    _lastResponse = String.Format("Mail accepted, status lookup failed: {0} ", ex.Message);
+                    Pelbenor.Mailing.Logger.LogError(ex, new System.Diagnostics.StackFrame());
+                }
                 return true;
             }
             catch (Exception ex)
@@ -112,12 +121,11 @@ namespace Pelbenor.Mailing
 
 
         /// <summary>
-        /// name is added to the query string unescaped, so a name with '&amp;' or spaces changes
-        /// the request.
+        /// name is escaped for the query string, so a name with '&amp;' or spaces stays whole.
         /// </summary>
         private string p_UploadAttachment(Stream stream, string name)
         {
-            string address = DefaultValues.ElasticAPIAddress + "/attachments/upload?username=" + _usrName + "&api_key=" + _apiKey + "&file=" + name;
+            string address = DefaultValues.ElasticAPIAddress + "/attachments/upload?username=" + _usrName + "&api_key=" + _apiKey + "&file=" + Uri.EscapeDataString(name);
 
             System.Net.WebRequest request = WebRequest.Create(address);
 
@@ -150,7 +158,7 @@ namespace Pelbenor.Mailing
             using (System.IO.FileStream attachmentToUpload = System.IO.File.OpenRead(filepath))
             {
 
-                string address = DefaultValues.ElasticAPIAddress + "/attachments/upload?username=" + _usrName + "&api_key=" + _apiKey + "&file=" + System.IO.Path.GetFileName(filepath);
+                string address = DefaultValues.ElasticAPIAddress + "/attachments/upload?username=" + _usrName + "&api_key=" + _apiKey + "&file=" + Uri.EscapeDataString(System.IO.Path.GetFileName(filepath));
 
                 System.Net.WebRequest request = System.Net.WebRequest.Create(address);
 

@@ -28,7 +28,8 @@ namespace Pelbenor.Mailing
 
             try
             {
-                SmtpClient SmtpServer = new SmtpClient(DefaultValues.SMTPServer, DefaultValues.Port);
+                using SmtpClient SmtpServer = new SmtpClient(DefaultValues.SMTPServer, DefaultValues.Port);
+                SmtpServer.EnableSsl = DefaultValues.SMTPEnableSsl;
                 SmtpServer.UseDefaultCredentials = false;
                 SmtpServer.Credentials = new NetworkCredential(DefaultValues.ElasticMailUsrName, DefaultValues.ElasticAPIKey);
                 // Send blocks until the relay answers. Any failure is logged and returned as

@@ -87,7 +87,6 @@ namespace ElasticEmail
         public void Dispose()
         {
             _relay.Stop();
-            _smtp.Stop();
             _api.Close();
         }
 
@@ -190,6 +189,8 @@ namespace ElasticEmail
                     Route = "web API",
                     From = fields["from"],
                     To = fields["to"],
+                    Cc = fields["cc"],
+                    Bcc = fields["bcc"],
                     Subject = fields["subject"],
                     Body = fields["body_html"] ?? fields["body_text"],
                     Attachments = String.IsNullOrEmpty(fields["attachments"]) ? new List<KeyValuePair<string, byte[]>>() : fields["attachments"].Split(';').Select(r => Uploads[r]).ToList(),

@@ -12,12 +12,13 @@ namespace Pelbenor.Mailing
     class MailMessageValidator
     {
         static List<Rule> ValidationRules;
+        static object ValidationRulesLock = new object();
 
 
         public MailMessageValidator()
         {
-            // The null check is not locked, so two instances built at once on different threads
-            // could each build the list.
+            // The check is locked, so an instance built on another thread waits for the whole list.
+            lock (ValidationRulesLock)
             if (ValidationRules == null)
             {
 

@@ -23,7 +23,7 @@ namespace Pelbenor.Mailing
         {
             try
             {
-            
+            _lastErr = null;
             // Creates a new client application object on each send; an error here lands in the
             // catch and returns false.
             Microsoft.Office.Interop.Outlook.MailItem outlookMail = new Microsoft.Office.Interop.Outlook.ApplicationClass().CreateItem(Microsoft.Office.Interop.Outlook.OlItemType.olMailItem) as Microsoft.Office.Interop.Outlook.MailItem;
@@ -90,7 +90,11 @@ namespace Pelbenor.Mailing
 
                     }
                     catch (System.Exception)
-                    { }
+                    {
+                        // Not deleted yet: try the other files before this one again.
+                        _tmpFiles.Add(_tmpFiles[0]);
+                        _tmpFiles.RemoveAt(0);
+                    }
                 }
             }
 

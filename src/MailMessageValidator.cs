@@ -25,29 +25,29 @@ namespace Pelbenor.Mailing
                 ValidationRules = new List<Rule>();
                 ValidationRules.Add(new Rule
                 {
-                    ValidatationFunc = new Func<MailMessage, bool>(ms => p_ValidateMailAddressCollection(ms.To, false)),
+                    ValidationFunc = ms => p_ValidateMailAddressCollection(ms.To, false),
                     Message = "Recipients missing or invalid adress found"
                 });
                 ValidationRules.Add(new Rule
                 {
-                    ValidatationFunc = new Func<MailMessage, bool>(ms => !String.IsNullOrEmpty(ms.Body)),
+                    ValidationFunc = ms => !String.IsNullOrEmpty(ms.Body),
                     Message = "Message body is empty"
                 });
                 // A null Sender passes this rule, because p_AddDefaultValues fills From rather
                 // than Sender.
                 ValidationRules.Add(new Rule
                 {
-                    ValidatationFunc = new Func<MailMessage, bool>(ms => ms.Sender == null || p_ValidEmailAdress(ms.Sender.Address)),
+                    ValidationFunc = ms => ms.Sender == null || p_ValidEmailAdress(ms.Sender.Address),
                     Message = "Sender is missing or has invalid address"
                 });
                 ValidationRules.Add(new Rule
                 {
-                    ValidatationFunc = new Func<MailMessage, bool>(ms => ms.Bcc == null || p_ValidateMailAddressCollection(ms.Bcc, true)),
+                    ValidationFunc = ms => ms.Bcc == null || p_ValidateMailAddressCollection(ms.Bcc, true),
                     Message = "Invalid adress found in BCC list"
                 });
                 ValidationRules.Add(new Rule
                 {
-                    ValidatationFunc = new Func<MailMessage, bool>(ms => ms.CC == null || p_ValidateMailAddressCollection(ms.CC, true)),
+                    ValidationFunc = ms => ms.CC == null || p_ValidateMailAddressCollection(ms.CC, true),
                     Message = "Invalid adress found in CC list"
                 });
             }
@@ -105,11 +105,11 @@ namespace Pelbenor.Mailing
     class Rule
     {
         public string Message { get; set; }
-        public Func<MailMessage, bool> ValidatationFunc { get; set; }
+        public Func<MailMessage, bool> ValidationFunc { get; set; }
 
         public virtual bool Validate(MailMessage validationObject)
         {
-            return ValidatationFunc.Invoke(validationObject);
+            return ValidationFunc.Invoke(validationObject);
         }
     }
 }

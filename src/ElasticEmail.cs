@@ -37,29 +37,29 @@ namespace Pelbenor.Mailing
             try
             {
 
-                System.Collections.Specialized.NameValueCollection jsonsource = new System.Collections.Specialized.NameValueCollection();
+                System.Collections.Specialized.NameValueCollection formValues = new System.Collections.Specialized.NameValueCollection();
 
-                jsonsource.Add("username", DefaultValues.ElasticMailUsrName);
-                jsonsource.Add("api_key", DefaultValues.ElasticAPIKey);
+                formValues.Add("username", DefaultValues.ElasticMailUsrName);
+                formValues.Add("api_key", DefaultValues.ElasticAPIKey);
 
                 // Recipients are sent ';'-joined; CC and BCC only when the mail has them.
-                jsonsource.Add("to", String.Join(";", mail.To.Select(a => a.Address).ToArray()));
-                p_SafeAdd("cc", String.Join(";", mail.CC.Select(a => a.Address).ToArray()), jsonsource);
-                p_SafeAdd("bcc", String.Join(";", mail.Bcc.Select(a => a.Address).ToArray()), jsonsource);
-                jsonsource.Add("subject", mail.Subject);
+                formValues.Add("to", String.Join(";", mail.To.Select(a => a.Address).ToArray()));
+                p_SafeAdd("cc", String.Join(";", mail.CC.Select(a => a.Address).ToArray()), formValues);
+                p_SafeAdd("bcc", String.Join(";", mail.Bcc.Select(a => a.Address).ToArray()), formValues);
+                formValues.Add("subject", mail.Subject);
 
-                jsonsource.Add("from_name", mail.From.DisplayName);
-                jsonsource.Add("from", mail.From.Address);
+                formValues.Add("from_name", mail.From.DisplayName);
+                formValues.Add("from", mail.From.Address);
 
 
                 if (mail.IsBodyHtml)
                 {
-                    jsonsource.Add("body_html", mail.Body);
+                    formValues.Add("body_html", mail.Body);
 
                 }
                 else
                 {
-                    jsonsource.Add("body_text", mail.Body);
+                    formValues.Add("body_text", mail.Body);
                 }
 
                 //att
@@ -82,17 +82,17 @@ namespace Pelbenor.Mailing
                         }
                     }
 
-                    jsonsource.Add("attachments", fileref);
+                    formValues.Add("attachments", fileref);
                 }
 
 
                 // The send counts as successful once the POST returns. The status lookup that
                 // follows treats the POST response as an id; if that lookup throws, the failure is
                 // logged and the send still reports success, so no fallback sends it again.
-                byte[] b0 = webclient.UploadValues(DefaultValues.ElasticAPIAddress + "/mailer/send", jsonsource);
+                byte[] sendResponse = webclient.UploadValues(DefaultValues.ElasticAPIAddress + "/mailer/send", formValues);
                 try
                 {
-                    _lastResponse = p_GetResponse(System.Text.Encoding.UTF8.GetString(b0));
+                    _lastResponse = p_GetResponse(System.Text.Encoding.UTF8.GetString(sendResponse));
                 }
                 catch (Exception ex)
                 {

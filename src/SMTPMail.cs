@@ -28,13 +28,13 @@ namespace Pelbenor.Mailing
 
             try
             {
-                using SmtpClient SmtpServer = new SmtpClient(DefaultValues.SMTPServer, DefaultValues.Port);
-                SmtpServer.EnableSsl = DefaultValues.SMTPEnableSsl;
-                SmtpServer.UseDefaultCredentials = false;
-                SmtpServer.Credentials = new NetworkCredential(DefaultValues.ElasticMailUsrName, DefaultValues.ElasticAPIKey);
+                using SmtpClient smtpClient = new SmtpClient(DefaultValues.SMTPServer, DefaultValues.Port);
+                smtpClient.EnableSsl = DefaultValues.SMTPEnableSsl;
+                smtpClient.UseDefaultCredentials = false;
+                smtpClient.Credentials = new NetworkCredential(DefaultValues.ElasticMailUsrName, DefaultValues.ElasticAPIKey);
                 // Send blocks until the relay answers. Any failure is logged and returned as
                 // false, which lets MailService try the fallback route.
-                SmtpServer.Send(mail);
+                smtpClient.Send(mail);
                 return true;
             }
             catch (Exception ex)
